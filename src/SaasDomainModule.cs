@@ -16,10 +16,8 @@ using Volo.Abp.PermissionManagement.OpenIddict;
 using Volo.Abp.SettingManagement;
 using Volo.Abp.TenantManagement;
 using Volo.Abp.Threading;
-using Volo.Abp.VirtualFileSystem;
 using Volo.Abp.BackgroundWorkers;
 using Volo.Abp.Emailing;
-using Volo.Abp.Timing;
 using Weltenex.Saas.Wechat;
 
 namespace Weltenex.Saas

@@ -1,6 +1,5 @@
 using Weltenex.Saas.TemplateMessage;
 using Newtonsoft.Json;
-using Senparc.Weixin.MP.AdvancedAPIs.TemplateMessage;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -1,0 +1,10 @@
+using System;
+using System.Threading.Tasks;
+
+namespace Weltenex.Saas
+{
+    public interface IMireRoDbMigratorManagement
+    {
+        Task DbMigrator(Guid tenantId);
+    }
+}

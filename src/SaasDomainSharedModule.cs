@@ -1,0 +1,8 @@
+using Volo.Abp.Modularity;
+
+namespace Weltenex.Saas
+{
+    public class SaasDomainSharedModule : AbpModule
+    {
+    }
+}
