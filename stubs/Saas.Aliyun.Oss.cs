@@ -92,9 +92,13 @@ namespace Saas.Aliyun.Oss.Client
                 : 0;
         }
 
+        // Like storage, deleting a key with no object behind it succeeds.
         public void DeleteObject(string key)
         {
-            File.Delete(PathOf(key));
+            if (File.Exists(PathOf(key)))
+            {
+                File.Delete(PathOf(key));
+            }
         }
 
         public Uri GetObjectPresignedUri(PresignedDto presigned)

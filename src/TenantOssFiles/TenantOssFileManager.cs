@@ -125,10 +125,10 @@ public class TenantOssFileManager : DomainService, ITenantOssFileManager
         // The key is rebuilt from the current tenant and Id before saving, so a client-sent OssKey
         // is replaced.
         BuildOssKey(entityDo);
-        await _repository.UpdateAsync(entityDo);
-        // Signing after the update also refreshes OssBucket and OssBucketType on the returned
-        // object only.
+        // Signing before the update sets OssBucket and OssBucketType, so the saved record points
+        // where the upload goes.
         BuildSignature(entityDo);
+        await _repository.UpdateAsync(entityDo);
         return entityDo;
     }
 
