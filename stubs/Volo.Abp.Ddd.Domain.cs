@@ -113,11 +113,11 @@ namespace Volo.Abp.Domain
 
             // Handlers are exposed as their class only, so the event bus is told which classes handle events.
             var handlers = new List<Type>();
-            context.Services.OnRegistered(registered =>
+            context.Services.OnExposing(exposing =>
             {
-                if (ReflectionHelper.IsAssignableToGenericType(registered.ImplementationType, typeof(IDistributedEventHandler<>)))
+                if (ReflectionHelper.IsAssignableToGenericType(exposing.ImplementationType, typeof(IDistributedEventHandler<>)))
                 {
-                    handlers.Add(registered.ImplementationType);
+                    handlers.Add(exposing.ImplementationType);
                 }
             });
             context.Services.Configure<AbpDistributedEventBusOptions>(options => options.Handlers.AddRange(handlers));
