@@ -28,9 +28,7 @@ namespace Weltenex.Saas.Wechat
         {
             await _repository.InsertAsync(entity);
             await UnitOfWork.SaveChangesAsync();
-            // The cached item carries only the type and template id; LinkMiniProgram is not
-            // copied.
-            await _cache.SetAsync(entity.TemplateType, new MsgTemplateCacheItem { TemplateType = entity.TemplateType, TemplateId = entity.TemplateId });
+            await _cache.SetAsync(entity.TemplateType, new MsgTemplateCacheItem { TemplateType = entity.TemplateType, TemplateId = entity.TemplateId, LinkMiniProgram = entity.LinkMiniProgram });
             return entity;
         }
 
@@ -38,7 +36,7 @@ namespace Weltenex.Saas.Wechat
         {
             await _repository.UpdateAsync(entity);
             await UnitOfWork.SaveChangesAsync();
-            await _cache.SetAsync(entity.TemplateType, new MsgTemplateCacheItem { TemplateType = entity.TemplateType, TemplateId = entity.TemplateId });
+            await _cache.SetAsync(entity.TemplateType, new MsgTemplateCacheItem { TemplateType = entity.TemplateType, TemplateId = entity.TemplateId, LinkMiniProgram = entity.LinkMiniProgram });
             return entity;
         }
 
@@ -80,7 +78,7 @@ namespace Weltenex.Saas.Wechat
             // GetAsync throws when no template matches, so an unknown type fails the send instead
             // of returning null.
             var entity = await _repository.GetAsync(u => u.TemplateType == templateType);
-            return new MsgTemplateCacheItem { TemplateType = templateType, TemplateId = entity.TemplateId };
+            return new MsgTemplateCacheItem { TemplateType = templateType, TemplateId = entity.TemplateId, LinkMiniProgram = entity.LinkMiniProgram };
         }
 
         /// <summary>
