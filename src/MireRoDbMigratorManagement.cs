@@ -1,4 +1,6 @@
 using Weltenex.Saas.Data;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using System;
@@ -48,8 +50,8 @@ namespace Weltenex.Saas
             // tenant context.
             using (currentTenant.Change(tenantId))
             {
-                // A tenant with no connection strings of its own is skipped entirely: nothing is
-                // migrated or seeded for it.
+                // A tenant with no connection strings of its own uses the host database, which is
+                // already migrated, so it is only seeded.
                 if (tenant.ConnectionStrings.Any())
                 {
                     var tenantConnectionStrings = tenant.ConnectionStrings
@@ -62,9 +64,9 @@ namespace Weltenex.Saas
                     {
                         await migrator.MigrateAsync();
                     }
-
-                    await SeedDataAsync(tenant);
                 }
+
+                await SeedDataAsync(tenant);
             }
 
         }
@@ -75,10 +77,11 @@ namespace Weltenex.Saas
         /// </summary>
         private async Task SeedDataAsync(Tenant? tenant = null)
         {
-            // The admin credentials go to the seed contributors as context properties.
+            // The admin credentials go to the seed contributors as context properties; the password
+            // comes from the "Saas:AdminPassword" setting.
             await dataSeeder.SeedAsync(new DataSeedContext(tenant?.Id)
                 .WithProperty("AdminEmail", "admin@abp.io")
-                .WithProperty("AdminPassword", "1q2w3E*")
+                .WithProperty("AdminPassword", serviceProvider.GetRequiredService<IConfiguration>()["Saas:AdminPassword"])
             );
         }
     }

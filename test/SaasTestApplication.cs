@@ -33,6 +33,7 @@ public sealed class SaasTestApplication : IDisposable
             ["Oss:Clients:Default:BucketType"] = "private",
             ["Oss:Clients:public-read:Bucket"] = "public-files",
             ["Oss:Clients:public-read:BucketType"] = "public-read",
+            ["Saas:AdminPassword"] = "test-admin-password",
             ["Abp:Telemetry:IsEnabled"] = "false"
         }).Build();
         _application = AbpApplicationFactory.Create<SaasTestModule>(options => options.Services.ReplaceConfiguration(configuration));

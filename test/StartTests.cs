@@ -37,7 +37,7 @@ public class StartTests
     }
 
     [Fact]
-    public async Task DbMigrator_creates_and_seeds_a_tenant_database_and_skips_a_tenant_without_one()
+    public async Task DbMigrator_creates_a_tenant_database_and_seeds_tenants_with_and_without_one()
     {
         using var app = new SaasTestApplication();
         var tenants = app.Get<ITenantRepository>();
@@ -56,10 +56,10 @@ public class StartTests
             using var command = new SqliteCommand("SELECT count(*) FROM sqlite_master WHERE name = 'TenantOssFiles'", connection);
             Assert.Equal(1L, command.ExecuteScalar());
         }
-        var seeded = Assert.Single(app.Get<RecordingDataSeedContributor>().Contexts);
-        Assert.Equal(ownDatabase.Id, seeded.TenantId);
-        Assert.Equal("admin@abp.io", seeded.Properties["AdminEmail"]);
-        Assert.Equal("1q2w3E*", seeded.Properties["AdminPassword"]);
+        var seeded = app.Get<RecordingDataSeedContributor>().Contexts;
+        Assert.Equal(new Guid?[] { ownDatabase.Id, sharedDatabase.Id }, seeded.Select(c => c.TenantId));
+        Assert.Equal("admin@abp.io", seeded[0].Properties["AdminEmail"]);
+        Assert.Equal("test-admin-password", seeded[0].Properties["AdminPassword"]);
     }
 
     [Fact]

@@ -67,12 +67,12 @@ public sealed class WechatTests : IDisposable
     }
 
     [Fact]
-    public async Task Template_message_goes_to_the_wechat_OpenId_of_the_platform_user_and_fails_without_a_template()
+    public async Task Template_message_goes_to_the_wechat_OpenId_of_the_platform_user_with_the_host_template_and_fails_without_one()
     {
         var tenantId = Guid.NewGuid();
         var hostUser = await InsertUserAsync(null, false, "wechat", "open-1");
         var tenantUser = await InsertUserAsync(tenantId, false, "platform_user", hostUser.Id.ToString());
-        await _app.InUnitOfWorkAsync(() => Messages.CreateAsync(new WechatMsgTemplate { TemplateType = nameof(OrderShipped), TemplateId = "t-1" }));
+        await _app.Get<IRepository<WechatMsgTemplate, int>>().InsertAsync(new WechatMsgTemplate { TemplateType = nameof(OrderShipped), TemplateId = "t-1" }, autoSave: true);
         var data = new OrderShipped("A-1");
 
         using (ChangeTenant(tenantId))

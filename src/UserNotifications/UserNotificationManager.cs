@@ -38,9 +38,7 @@ public class UserNotificationManager: DomainService, IUserNotificationManager
     /// <returns></returns>
     public virtual async Task SendUserNotificationAsync(SendUserNotificationDo notificationDo)
     {
-        // Blocks on the send inside an async method, so the returned task is already complete when
-        // handed back.
-        AsyncHelper.RunSync(() => SendNotificationToUserAsync(notificationDo));
+        await SendNotificationToUserAsync(notificationDo);
     }
 
     public virtual async Task SendUserNotificationAsyncAwait(SendUserNotificationDo notificationDo)
@@ -95,11 +93,9 @@ public class UserNotificationManager: DomainService, IUserNotificationManager
         var defaultNotificationEto = ObjectMapper.Map<UserNotifyItem, SendDefaultNotificationEto>(entity);
         // With onUnitOfWorkComplete and useOutbox, events are only sent if the surrounding unit of
         // work commits.
-        AsyncHelper.RunSync(() =>
-            _distributedEventBus.PublishAsync(defaultNotificationEto, onUnitOfWorkComplete: true, useOutbox: true));
+        await _distributedEventBus.PublishAsync(defaultNotificationEto, onUnitOfWorkComplete: true, useOutbox: true);
 
         var wechatNotificationEto = ObjectMapper.Map<UserNotifyItem, SendWechatNotificationEto>(entity);
-        AsyncHelper.RunSync(() =>
-            _distributedEventBus.PublishAsync(wechatNotificationEto, onUnitOfWorkComplete: true, useOutbox: true));
+        await _distributedEventBus.PublishAsync(wechatNotificationEto, onUnitOfWorkComplete: true, useOutbox: true);
     }
 }

@@ -75,10 +75,14 @@ namespace Weltenex.Saas.Wechat
 
         private async Task<MsgTemplateCacheItem> GetMsgTemplateByTypeAsync(string templateType)
         {
-            // GetAsync throws when no template matches, so an unknown type fails the send instead
-            // of returning null.
-            var entity = await _repository.GetAsync(u => u.TemplateType == templateType);
-            return new MsgTemplateCacheItem { TemplateType = templateType, TemplateId = entity.TemplateId, LinkMiniProgram = entity.LinkMiniProgram };
+            // Templates are read from the host side only.
+            using (CurrentTenant.Change(null))
+            {
+                // GetAsync throws when no template matches, so an unknown type fails the send instead
+                // of returning null.
+                var entity = await _repository.GetAsync(u => u.TemplateType == templateType);
+                return new MsgTemplateCacheItem { TemplateType = templateType, TemplateId = entity.TemplateId, LinkMiniProgram = entity.LinkMiniProgram };
+            }
         }
 
         /// <summary>
