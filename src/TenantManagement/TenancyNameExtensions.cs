@@ -11,16 +11,16 @@ public static class TenancyNameExtensions
     /// <summary>
     /// The property key must stay fixed or values saved earlier can no longer be read.
     /// </summary>
-    private const string TitlePropertyName = "TenancyName";
+    private const string TenancyNamePropertyName = "TenancyName";
 
     public static void SetTenancyName(this Tenant tenant, string title)
     {
-        tenant.SetProperty(TitlePropertyName, title);
+        tenant.SetProperty(TenancyNamePropertyName, title);
     }
 
     public static string GetTenancyName(this Tenant tenant)
     {
         // Returns null when the property was never set.
-        return tenant.GetProperty<string>(TitlePropertyName);
+        return tenant.GetProperty<string>(TenancyNamePropertyName);
     }
 }

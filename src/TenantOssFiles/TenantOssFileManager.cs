@@ -65,9 +65,7 @@ public class TenantOssFileManager : DomainService, ITenantOssFileManager
 
         var ossClient = _ossClientFactory.GetOssClient("Default");
 
-        var sumSize= ossClient.GetFilesSizerAsync(ossKeyPrefix.ToString());
-
-        return sumSize;
+        return ossClient.GetFilesSizerAsync(ossKeyPrefix.ToString());
     }
 
 
